@@ -61,6 +61,10 @@ internal static class InstallerCli {
 /// Any failure prints the exception and returns exit code 1.
 /// </summary>
 static class UninstallProgram { [STAThread] static int Main(string[] args){try{return InstallerCli.Run(args);}catch(Exception error){Console.Error.WriteLine(error);return 1;}}}
+/// <summary>
+/// Runs the wizard, or with --self-test DIR the engine's self-test in that new folder; any failure prints and returns 1.
+/// </summary>
+static class SetupProgram { [STAThread] static int Main(string[] args){try{if(args.Length==2&&args[0]=="--self-test"){new SetupEngine(args[1],args[1],args[1]).SelfTest(args[1]);return 0;}Application.Run(new SetupForm());return 0;}catch(Exception error){Console.Error.WriteLine(error);return 1;}}}
 
 internal static class PayloadDefinition {
     public const string Version="1.0.0"; public const int FileCount=25;
