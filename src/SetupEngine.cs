@@ -51,14 +51,14 @@ namespace TorlaDor
             }
             // The payload must hold exactly 25 files including the Windows x64 module; any other
             // archive is refused before anything is written.
-            if (files.Count != 25 || !files.ContainsKey(@"Contents\x86_64-win\ANCHOR.vst3")) throw new Exception("Unexpected VST3-only payload.");
+            if (files.Count != 25 || !files.ContainsKey(Path.Combine("Contents", "x86_64-win", "ANCHOR.vst3"))) throw new Exception("Unexpected VST3-only payload.");
         }
 
         static bool Under(string path, string parent)
         {
             // Matching is case-insensitive and adds a trailing separator, so "C:\A" counts as
             // under "C:\A" and "C:\A\B" but not "C:\AB".
-            return path.Equals(parent, StringComparison.OrdinalIgnoreCase) || path.StartsWith(parent.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            return path.Equals(parent, StringComparison.OrdinalIgnoreCase) || path.StartsWith(parent.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         static void NoReparseChain(string path, string root)
@@ -300,7 +300,7 @@ namespace TorlaDor
             }
             // Only remove exact empty directories chosen by this process. A changed,
             // unknown, or reparse-point backup causes the whole cleanup to be retained.
-            foreach (string relative in new[] { @"backup\Contents\Resources\licenses", @"backup\Contents\Resources", @"backup\Contents\x86_64-win", @"backup\Contents", "backup" })
+            foreach (string relative in new[] { @"backup\Contents\Resources\licenses", @"backup\Contents\Resources\presets\motion", @"backup\Contents\Resources\presets", @"backup\Contents\Resources", @"backup\Contents\x86_64-win", @"backup\Contents", "backup" })
             {
                 string child = Path.Combine(transaction, relative);
                 if (Directory.Exists(child) && (File.GetAttributes(child) & FileAttributes.ReparsePoint) == 0 && Directory.GetFileSystemEntries(child).Length == 0) Directory.Delete(child);
@@ -339,7 +339,7 @@ namespace TorlaDor
             File.Delete(Receipt);
             InstallerRegistration.Remove(Target);
             // Only empty product directories are removed; a changed/manual plugin remains preserved.
-            foreach (string relative in new[] { @"Contents\Resources\licenses", @"Contents\Resources", @"Contents\x86_64-win", "Contents", "" })
+            foreach (string relative in new[] { @"Contents\Resources\licenses", @"Contents\Resources\presets\motion", @"Contents\Resources\presets", @"Contents\Resources", @"Contents\x86_64-win", "Contents", "" })
             {
                 string child = Path.Combine(Target, relative);
                 if (Directory.Exists(child) && Directory.GetFileSystemEntries(child).Length == 0) Directory.Delete(child);
