@@ -63,7 +63,7 @@ public sealed class InstallerTests : IDisposable {
         string shown=Wizard("修复安装");
         Assert.Contains("当前安装使用："+Data,shown);Assert.Contains("修复安装成功",shown);
         Assert.Equal(original,File.ReadAllText(module));Assert.True(File.Exists(notice));Assert.Equal("user",File.ReadAllText(preset));
-        // The completed upgrade keeps only its journal: the backups of the 26 replaced files and their folders are cleaned.
+        // The completed upgrade keeps only its journal: the backups of the 26 files it found and their folders are cleaned.
         string transaction=(string)XElement.Load(Receipt).Attribute("transaction");
         Assert.Equal("true",(string)XElement.Load(Path.Combine(transaction,"transaction.xml")).Attribute("backupCleaned"));Assert.False(Directory.Exists(Path.Combine(transaction,"backup")));
     }
