@@ -51,7 +51,7 @@ namespace TorlaDor
             }
             // The payload must hold exactly 25 files including the Windows x64 module; any other
             // archive is refused before anything is written.
-            if (files.Count != 25 || !files.ContainsKey(Path.Combine("Contents", "x86_64-win", "ANCHOR.vst3"))) throw new Exception("Unexpected VST3-only payload.");
+            if (files.Count != PayloadDefinition.FileCount || !files.ContainsKey(Path.Combine("Contents", "x86_64-win", "ANCHOR.vst3"))) throw new Exception("Unexpected VST3-only payload.");
         }
 
         static bool Under(string path, string parent)
@@ -238,7 +238,7 @@ namespace TorlaDor
                 // receipt claims success.
                 foreach (KeyValuePair<string, byte[]> pair in files) if (HashFile(Path.Combine(Target, pair.Key)) != Hash(pair.Value)) throw new Exception("Installed checksum mismatch.");
                 if (progress != null) progress.Report(new SetupProgress("写入安装回执…", files.Count, files.Count));
-                XElement receipt = new XElement("ELVAVEL_INSTALLATION", new XAttribute("product", "audio.elvavel.positioner"), new XAttribute("version", "1.0.0"), new XAttribute("target", Target), new XAttribute("userData", Data), new XAttribute("transaction", transaction));
+                XElement receipt = new XElement("ELVAVEL_INSTALLATION", new XAttribute("product", "audio.elvavel.positioner"), new XAttribute("version", PayloadDefinition.Version), new XAttribute("target", Target), new XAttribute("userData", Data), new XAttribute("transaction", transaction));
                 foreach (KeyValuePair<string, byte[]> pair in files) receipt.Add(new XElement("file", new XAttribute("path", pair.Key), new XAttribute("sha256", Hash(pair.Value))));
                 AtomicBytes(System.Text.Encoding.UTF8.GetBytes(receipt.ToString()), Receipt);
                 // The configuration file is written after the receipt; interruptAfter equal to
