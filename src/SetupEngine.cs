@@ -32,8 +32,7 @@ namespace TorlaDor
                 foreach (string path in PayloadDefinition.Paths) files.Add(path.Replace('/', Path.DirectorySeparatorChar), null);
                 return;
             }
-            Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("elvavel.payload");
-            using (stream)
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("elvavel.payload"))
             {
                 if (stream == null) throw new Exception("Missing VST3 payload.");
                 using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Read))

@@ -78,7 +78,7 @@ namespace TorlaDor {
             // Values are copied into locals first, because the worker thread must not read the
             // text boxes or mode. Only install and repair map the chosen folder through
             // InstallRoot; uninstall and recover use it as typed.
-            try{string root=plugin.Text,folder=data.Text;string action=mode;target=await Task.Run(delegate{bool install=action=="安装"||action=="修复安装";var engine=new SetupEngine(install?InstallRoot(root):root,folder,DefaultConfig(),false);if(install)engine.Install(default(int),report);else if(action=="卸载")engine.Uninstall();else engine.Recover();return engine.Target;});}
+            try{string root=plugin.Text,folder=data.Text;string action=mode;target=await Task.Run(delegate{bool install=action=="安装"||action=="修复安装";var engine=new SetupEngine(install?InstallRoot(root):root,folder,DefaultConfig(),false);if(install)engine.Install(0,report);else if(action=="卸载")engine.Uninstall();else engine.Recover();return engine.Target;});}
                 catch(Exception exception){failure=exception.Message+(exception.InnerException==null?"":"\n"+exception.InnerException.Message);try{log=Path.Combine(Path.GetTempPath(),"ANCHOR-Setup-"+Guid.NewGuid().ToString("N")+".log");File.WriteAllText(log,exception.ToString());}catch(IOException){log="无法写入日志";}catch(UnauthorizedAccessException){log="无法写入日志";}}
                 finally{busy=false;}ShowPage(3);if(closeAfterWork)Close();
         }
