@@ -11,7 +11,7 @@ namespace TorlaDor {
   /// Paths are wrapped in quotes for the command line, so any path already containing a quote or
   /// NUL is refused.
   /// </summary>
-  static RegistryKey Root(){return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);}static string Q(string value){if(value.Contains("\"")||value.IndexOf('\0')>=0)throw new Exception("Invalid command path.");return "\""+value+"\"";}
+  static RegistryKey Root(){return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);}static string Quote(string value){if(value.Contains("\"")||value.IndexOf('\0')>=0)throw new Exception("Invalid command path.");return "\""+value+"\"";}
   /// <summary>
   /// The uninstall entry may be touched only when it records this target, or a ELVAVEL.vst3
   /// sibling that no longer exists on disk; any other owner stops the operation.
@@ -32,7 +32,7 @@ namespace TorlaDor {
   /// throws rather than wrapping beyond int range. The command passes the parent folder as --root
   /// because target is the bundle itself.
   /// </summary>
-  public static void Write(string target,string data,string config,long bytes){string uninstaller=Path.Combine(target,"Contents","Resources","ANCHOR-Uninstall.exe");if(!File.Exists(uninstaller))throw new Exception("Missing payload-free uninstaller.");string command=Q(uninstaller)+" --uninstall --root "+Q(Path.GetDirectoryName(target))+" --data "+Q(data)+" --config "+Q(config);using(var root=Root()){using(var current=root.OpenSubKey(KeyPath))CheckOwner(current,target);using(var key=root.CreateSubKey(KeyPath)){key.SetValue("DisplayName","调度 / ANCHOR");key.SetValue("DisplayVersion",PayloadDefinition.Version);key.SetValue("Publisher","ANCHOR");key.SetValue("InstallLocation",target);key.SetValue("UninstallString",command);key.SetValue("QuietUninstallString",command+" --silent");key.SetValue("DisplayIcon",uninstaller);key.SetValue("EstimatedSize",checked((int)((bytes+1023)/1024)),RegistryValueKind.DWord);key.SetValue("NoModify",1,RegistryValueKind.DWord);key.SetValue("NoRepair",1,RegistryValueKind.DWord);}}}
+  public static void Write(string target,string data,string config,long bytes){string uninstaller=Path.Combine(target,"Contents","Resources","ANCHOR-Uninstall.exe");if(!File.Exists(uninstaller))throw new Exception("Missing payload-free uninstaller.");string command=Quote(uninstaller)+" --uninstall --root "+Quote(Path.GetDirectoryName(target))+" --data "+Quote(data)+" --config "+Quote(config);using(var root=Root()){using(var current=root.OpenSubKey(KeyPath))CheckOwner(current,target);using(var key=root.CreateSubKey(KeyPath)){key.SetValue("DisplayName","调度 / ANCHOR");key.SetValue("DisplayVersion",PayloadDefinition.Version);key.SetValue("Publisher","ANCHOR");key.SetValue("InstallLocation",target);key.SetValue("UninstallString",command);key.SetValue("QuietUninstallString",command+" --silent");key.SetValue("DisplayIcon",uninstaller);key.SetValue("EstimatedSize",checked((int)((bytes+1023)/1024)),RegistryValueKind.DWord);key.SetValue("NoModify",1,RegistryValueKind.DWord);key.SetValue("NoRepair",1,RegistryValueKind.DWord);}}}
   public static void Remove(string target){using(var root=Root()){using(var key=root.OpenSubKey(KeyPath))CheckOwner(key,target);root.DeleteSubKey(KeyPath,false);}}
  }
 }

@@ -21,7 +21,7 @@ internal static class InstallerCli {
     /// Wraps a path in quotes for the worker's command line; trailing backslashes are doubled so
     /// the closing quote is not escaped, e.g. C:\X\ becomes "C:\X\\".
     /// </summary>
-    static string Q(string value) { if(value.Contains("\"")||value.IndexOf('\0')>=0)throw new Exception("Invalid CLI path."); return "\""+Regex.Replace(value,@"(\\+)$","$1$1")+"\""; }
+    static string Quote(string value) { if(value.Contains("\"")||value.IndexOf('\0')>=0)throw new Exception("Invalid CLI path."); return "\""+Regex.Replace(value,@"(\\+)$","$1$1")+"\""; }
     public static int Run(string[] args) {
         string[] known={"--silent","--uninstall","--install","--root","--data","--config","--uninstall-worker","--parent-pid"};
         // Every argument must be known; the four options that take a value skip their value here.
@@ -33,7 +33,7 @@ internal static class InstallerCli {
         int parentIndex=Array.IndexOf(args,"--parent-pid");
         // Waits up to 30 seconds for the parent to exit; an ArgumentException means it has already
         // exited.
-        if(parentIndex>=0){ if(!args.Contains("--uninstall-worker")||parentIndex+1>=args.Length)throw new Exception("Invalid worker parent.");int parentProcess=int.Parse(args[parentIndex+1]);try{using(Process parent=Process.GetProcessById(parentProcess)){if(!parent.WaitForExit(30000))throw new Exception("Installed uninstaller is still running.");}}catch(ArgumentException){} }
+        if(parentIndex>=0){ if(!args.Contains("--uninstall-worker")||parentIndex+1>=args.Length)throw new Exception("Invalid worker parent.");int parentId=int.Parse(args[parentIndex+1]);try{using(Process parent=Process.GetProcessById(parentId)){if(!parent.WaitForExit(30000))throw new Exception("Installed uninstaller is still running.");}}catch(ArgumentException){} }
         if(uninstall){
             string executable=Assembly.GetExecutingAssembly().Location,installed=Path.Combine(root,"ANCHOR.vst3");
             // Only a copy running from inside the installed ANCHOR.vst3 bundle hands off to a
@@ -45,7 +45,7 @@ internal static class InstallerCli {
                 string temporary=Path.Combine(Path.GetTempPath(),"ELVAVEL-uninstall-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(executable,temporary);
                 // The parent's pid is passed so the worker can wait until this executable's file
                 // is no longer in use.
-                ProcessStartInfo start=new ProcessStartInfo(temporary,"--uninstall --silent --uninstall-worker --parent-pid "+Process.GetCurrentProcess().Id+" --root "+Q(root)+" --data "+Q(data)+" --config "+Q(config));start.UseShellExecute=false;start.CreateNoWindow=true;Process worker=Process.Start(start);if(worker==null)throw new Exception("Could not start uninstaller worker.");return 0;
+                ProcessStartInfo start=new ProcessStartInfo(temporary,"--uninstall --silent --uninstall-worker --parent-pid "+Process.GetCurrentProcess().Id+" --root "+Quote(root)+" --data "+Quote(data)+" --config "+Quote(config));start.UseShellExecute=false;start.CreateNoWindow=true;Process worker=Process.Start(start);if(worker==null)throw new Exception("Could not start uninstaller worker.");return 0;
             }
             new SetupEngine(root,data,config,true).Uninstall();
             // Flag 4 marks the worker copy for deletion at reboot, because a running executable
